@@ -523,7 +523,7 @@ namespace MEdiaSpaceHome
                     // Channels 0, 1 and 2 keep session, video and variable traffic apart on the
                     // same address and port. The timer drains each one separately. Only this first
                     // request is guarded against CannotConnectException.
-                    _sessionStream = _client.GetSessionStream("203.0.113.33", Convert.ToString(8080), (byte)0, reqs);
+                    _sessionStream = _client.GetSessionStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), (byte)0, reqs);
                 }
                 catch (CannotConnectException)
                 {
@@ -542,10 +542,10 @@ namespace MEdiaSpaceHome
                 }
 
                 // create data streams for video and variable sharing
-                _videoStream = _client.GetObjectStream("203.0.113.33", Convert.ToString(8080), (byte)1, reqs);
+                _videoStream = _client.GetObjectStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), (byte)1, reqs);
                 // The video wrapper starts sending on this stream as soon as it is set.
                 _videoWrapper.SetStream(_videoStream);
-                _valueStream = _client.GetObjectStream("203.0.113.33", Convert.ToString(8080), (byte)2, reqs);
+                _valueStream = _client.GetObjectStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), (byte)2, reqs);
                 // Handing the stream to the shared variables lets later assignments, such as
                 // homeMessage, reach the other end.
                 _variables.SetStream(_valueStream);
@@ -557,9 +557,9 @@ namespace MEdiaSpaceHome
             }
             else
             {
-                // This branch does not stop the client, the timer or _connected. The interface
-                // switches to disconnected only when a Left or Inactive session message is
-                // handled.
+                // This branch stops the client, and the timer stops itself once the client is
+                // inactive. The interface then takes the normal disconnect path, as on a Left
+                // session message.
                 if (_audioWrapper != null && _audioWrapper.IsTalking())
                     _audioWrapper.StopCall();
 
@@ -568,6 +568,8 @@ namespace MEdiaSpaceHome
                 _variables.homeSkypeHandle = null;
                 _videoWrapper.Stop();
                 _videoWrapper.SetStream(null);
+                _client.Stop();
+                HandleIncomingSessionMessage(new SessionMessage((byte)0, 0, SessionAction.Left));
             }
         }
 
