@@ -293,7 +293,9 @@ namespace GT.Net
                 Connection connection;
                 if (!_connections.TryGetValue(address + ":" + port, out connection))
                 {
-                    TcpClient tcp = new TcpClient();
+                    // A small socket buffer keeps what the other end does not read waiting in
+                    // the connection's queue, where the backlog is counted, as in GT.
+                    TcpClient tcp = new TcpClient() { SendBufferSize = 65536 };
                     try
                     {
                         tcp.Connect(address, int.Parse(port));
