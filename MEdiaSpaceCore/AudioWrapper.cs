@@ -59,10 +59,11 @@ namespace MEdiaSpaceCore
         /// <param name="sinkUsername">the handle, or null</param>
         public void SetSinkUsername(string sinkUsername)
         {
-            bool available = CallingPossible();
+            bool wasAvailable = CallingPossible();
             _sinkUsername = sinkUsername;
-            if (CallingPossible() != available)
-                CallingAvailable?.Invoke(!available);
+            bool available = CallingPossible();
+            if (available != wasAvailable)
+                CallingAvailable?.Invoke(available);
         }
 
         /// <summary>

@@ -112,6 +112,7 @@ namespace MEdiaSpace.Tests
             Assert.Contains("MEdia Space: Setting up video..." + Environment.NewLine + "MEdia Space: Connecting to Skype application...", Chat);
             Assert.True(Control("connectButton").Enabled);
             Assert.False(Control("doorButton").Enabled || Control("documentButton").Enabled || Control("toolsButton").Enabled || Control("phoneButton").Enabled);
+            Assert.Equal(ImageColor("phoneButton"), MEdiaSpaceHome.Properties.Resources.greenphone.GetPixel(0, 0));
             WaitFor(() => ((PictureBox)Control("outgoingPictureBox")).Image != null);
         }
 
