@@ -51,6 +51,11 @@ namespace MEdiaSpaceCore
         /// </summary>
         private const double MIN_FRAME_RATE = 1;
 
+        /// <summary>
+        /// The JPEG encoder, looked up once rather than for every frame.
+        /// </summary>
+        private static readonly ImageCodecInfo JPEG_ENCODER = Array.Find(ImageCodecInfo.GetImageEncoders(), codec => codec.FormatID == ImageFormat.Jpeg.Guid);
+
         private readonly LocalImageSentHandler _localImageSent;
         private readonly object _lock = new object();
         private CaptureDevice _camera;
@@ -182,11 +187,10 @@ namespace MEdiaSpaceCore
         /// </summary>
         private static byte[] Compress(Image image, int compression)
         {
-            ImageCodecInfo jpeg = Array.Find(ImageCodecInfo.GetImageEncoders(), codec => codec.FormatID == ImageFormat.Jpeg.Guid);
             EncoderParameters parameters = new EncoderParameters(1);
             parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)(100 - compression));
             MemoryStream bytes = new MemoryStream();
-            image.Save(bytes, jpeg, parameters);
+            image.Save(bytes, JPEG_ENCODER, parameters);
             return bytes.ToArray();
         }
     }

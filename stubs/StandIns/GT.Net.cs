@@ -288,10 +288,11 @@ namespace GT.Net
         /// </summary>
         private Connection Connect(string address, string port)
         {
+            string key = address + ":" + port;
             lock (_connections)
             {
                 Connection connection;
-                if (!_connections.TryGetValue(address + ":" + port, out connection))
+                if (!_connections.TryGetValue(key, out connection))
                 {
                     // A small socket buffer keeps what the other end does not read waiting in
                     // the connection's queue, where the backlog is counted, as in GT.
@@ -303,10 +304,10 @@ namespace GT.Net
                     catch (SocketException e)
                     {
                         tcp.Close();
-                        throw new CannotConnectException("Nothing answers at " + address + ":" + port, e);
+                        throw new CannotConnectException("Nothing answers at " + key, e);
                     }
                     connection = new Connection(tcp, (c, message) => Queue(c).Enqueue(message), () => _lost = 1);
-                    _connections.Add(address + ":" + port, connection);
+                    _connections.Add(key, connection);
                 }
                 return connection;
             }
