@@ -76,7 +76,7 @@ namespace MEdiaSpaceCore
         /// dropped.
         /// </summary>
         /// <param name="work">the work</param>
-        private void OnWindowThread(MethodInvoker work)
+        protected void OnWindowThread(MethodInvoker work)
         {
             if (IsDisposed)
                 return;

@@ -14,6 +14,16 @@ namespace MEdiaSpaceCore
         public static Settings Default { get; } = new Settings();
 
         /// <summary>
+        /// Saves the user's settings; a save waits for one under way on another thread, and so
+        /// does whatever locks this object.
+        /// </summary>
+        public override void Save()
+        {
+            lock (this)
+                base.Save();
+        }
+
+        /// <summary>
         /// Address of the office node.
         /// </summary>
         [ApplicationScopedSetting, DefaultSettingValue("127.0.0.1")]

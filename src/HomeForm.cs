@@ -552,6 +552,9 @@ namespace MEdiaSpaceHome
 
                 // start an update timer for GT
                 _timer = new System.Timers.Timer(10);
+                // Each tick starts the next one when it ends, so ticks never overlap and messages
+                // are handled in the order they arrive.
+                _timer.AutoReset = false;
                 _timer.Elapsed += new ElapsedEventHandler(_timer_Elapsed);
                 _timer.Start();
             }
@@ -753,6 +756,8 @@ namespace MEdiaSpaceHome
             Object valueMessage;
             while ((valueMessage = _valueStream.DequeueMessage(0)) != null)
                 _variables.HandleIncomingMessage(valueMessage);
+
+            ((System.Timers.Timer)sender).Start();
         }
 
         /// <summary>
@@ -947,12 +952,17 @@ namespace MEdiaSpaceHome
         /// <param name="connected">on/off status of the connect button.</param>
         public void SetConnected(bool connected)
         {
-            // if connected
-            if (connected)
-                this.connectButton.Image = MEdiaSpaceHome.Properties.Resources.disconnect;
-            // not connected
-            else
-                this.connectButton.Image = MEdiaSpaceHome.Properties.Resources.connect;
+            // The network timer's and the call's threads call this too, so the image is set on
+            // the window's thread, as Mono's painting requires.
+            OnWindowThread(delegate
+            {
+                // if connected
+                if (connected)
+                    this.connectButton.Image = MEdiaSpaceHome.Properties.Resources.disconnect;
+                // not connected
+                else
+                    this.connectButton.Image = MEdiaSpaceHome.Properties.Resources.connect;
+            });
         }
 
         /// <summary>
@@ -997,12 +1007,17 @@ namespace MEdiaSpaceHome
         /// <param name="talking">on/off status of the phone call object.</param>
         public void SetPhoneButtonStatus(bool talking)
         {
-            // if a call is active
-            if (talking)
-                this.phoneButton.Image = MEdiaSpaceHome.Properties.Resources.redphone;
-            // not in a call
-            else
-                this.phoneButton.Image = MEdiaSpaceHome.Properties.Resources.greenphone;
+            // The network timer's and the call's threads call this too, so the image is set on
+            // the window's thread, as Mono's painting requires.
+            OnWindowThread(delegate
+            {
+                // if a call is active
+                if (talking)
+                    this.phoneButton.Image = MEdiaSpaceHome.Properties.Resources.redphone;
+                // not in a call
+                else
+                    this.phoneButton.Image = MEdiaSpaceHome.Properties.Resources.greenphone;
+            });
         }
 
         /// <summary>
@@ -1064,9 +1079,13 @@ namespace MEdiaSpaceHome
                 this.notifyIcon.ShowBalloonTip(5000, sender, message, ToolTipIcon.Info);
             }
 
-            // add the sender and message to the chat room
-            DisplayTextInControl(this.chatOutputBox, this.chatOutputBox.Text + sender + ": " +
-                message + Environment.NewLine);
+            // add the sender and message to the chat room, reading the chat on the window's
+            // thread so that lines added from two threads at once are both kept
+            OnWindowThread(delegate
+            {
+                DisplayTextInControl(this.chatOutputBox, this.chatOutputBox.Text + sender + ": " +
+                    message + Environment.NewLine);
+            });
             // Focus returns to the input box after every message, including status lines.
             FocusOnControl(this.chatInputBox);
         }

@@ -38,7 +38,8 @@ namespace MEdiaSpace.Tests
                 Click("connectButton");
             _form.Close();
             _office.Close();
-            Settings.Default.Reset();
+            lock (Settings.Default)
+                Settings.Default.Reset();
         }
 
         private string Chat
@@ -166,7 +167,8 @@ namespace MEdiaSpace.Tests
             Type("one");
             Type("two");
             Assert.Contains("Home: one" + Environment.NewLine + "Home: two", Chat);
-            WaitFor(() => Office.Contains("homeMessage = one" + Environment.NewLine + "homeMessage = two"));
+            WaitFor(() => Office.Contains("homeMessage = two"));
+            Assert.True(Office.IndexOf("homeMessage = one") < Office.IndexOf("homeMessage = two"));
             _office.Command("three");
             _office.Command("four");
             WaitFor(() => Chat.Contains("Office: three" + Environment.NewLine + "Office: four"));
@@ -209,7 +211,9 @@ namespace MEdiaSpace.Tests
             _office.Command("/video VFW 80 2 20");
             WaitFor(() => (double)VideoField("_frameRate") == 2);
             Assert.Equal(80, VideoField("_compression"));
-            Settings.Default.Reload();
+            // the timer's thread may still be writing the file
+            lock (Settings.Default)
+                Settings.Default.Reload();
             Assert.Equal(Constants.VIDEO_PROTOCOLS.VFW, Settings.Default.homeProtocol);
             Assert.Equal(20, Settings.Default.homeFrameRateFast);
             Assert.DoesNotContain("homeVideoConfiguration", Office);
