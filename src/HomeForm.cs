@@ -510,6 +510,13 @@ namespace MEdiaSpaceHome
             {
                 // connect to GT
                 AddChatMessage("MEdia Space", "Connecting to the office node...");
+                // A client whose session ended or never joined is stopped before the next one is
+                // made; its timer ends once this connect has replaced it.
+                if (_client != null)
+                {
+                    _client.Stop();
+                    _client.Dispose();
+                }
                 _client = new GT.Net.Client(new MEdiaSpaceClientConfiguration());
                 _client.ErrorEvent += new ErrorEventNotication(_client_ErrorEvent);
                 _client.Start();
@@ -757,7 +764,9 @@ namespace MEdiaSpaceHome
             while ((valueMessage = _valueStream.DequeueMessage(0)) != null)
                 _variables.HandleIncomingMessage(valueMessage);
 
-            ((System.Timers.Timer)sender).Start();
+            // a timer that a later connect replaced ends here, so that only one timer runs
+            if (sender == _timer)
+                ((System.Timers.Timer)sender).Start();
         }
 
         /// <summary>

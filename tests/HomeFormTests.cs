@@ -73,9 +73,14 @@ namespace MEdiaSpace.Tests
             return ((Bitmap)((Button)Control(button)).Image).GetPixel(0, 0);
         }
 
+        private object FormField(string name)
+        {
+            return typeof(HomeForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form);
+        }
+
         private object VideoField(string name)
         {
-            object video = typeof(HomeForm).GetField("_videoWrapper", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form);
+            object video = FormField("_videoWrapper");
             return typeof(VideoWrapper).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(video);
         }
 
@@ -134,9 +139,21 @@ namespace MEdiaSpace.Tests
 
             Click("connectButton");
             WaitFor(() => Chat.EndsWith("Connected!" + Environment.NewLine));
+            int frames = _office.FramesReceived;
+            WaitFor(() => _office.FramesReceived > frames);
             _office.Command("/inactive");
             WaitFor(() => Chat.EndsWith("Disconnected from the office node" + Environment.NewLine));
             Assert.False(Control("toolsButton").Enabled);
+
+            // connecting again stops the client and the timer of the session that ended, even
+            // while that timer waits for the window to show an office line
+            Client oldClient = (Client)FormField("_client");
+            System.Timers.Timer oldTimer = (System.Timers.Timer)FormField("_timer");
+            _office.Command("still there?");
+            Thread.Sleep(200);
+            Click("connectButton");
+            WaitFor(() => Chat.EndsWith("Connected!" + Environment.NewLine));
+            Assert.False(oldClient.Active || oldTimer.Enabled);
         }
 
         [Fact]
