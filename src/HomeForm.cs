@@ -530,7 +530,7 @@ namespace MEdiaSpaceHome
                     // Channels 0, 1 and 2 keep session, video and variable traffic apart on the
                     // same address and port. The timer drains each one separately. Only this first
                     // request is guarded against CannotConnectException.
-                    _sessionStream = _client.GetSessionStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), (byte)0, reqs);
+                    _sessionStream = _client.GetSessionStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), 0, reqs);
                 }
                 catch (CannotConnectException)
                 {
@@ -549,10 +549,10 @@ namespace MEdiaSpaceHome
                 }
 
                 // create data streams for video and variable sharing
-                _videoStream = _client.GetObjectStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), (byte)1, reqs);
+                _videoStream = _client.GetObjectStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), 1, reqs);
                 // The video wrapper starts sending on this stream as soon as it is set.
                 _videoWrapper.SetStream(_videoStream);
-                _valueStream = _client.GetObjectStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), (byte)2, reqs);
+                _valueStream = _client.GetObjectStream(Settings.Default.officeAddress, Convert.ToString(Settings.Default.officePort), 2, reqs);
                 // Handing the stream to the shared variables lets later assignments, such as
                 // homeMessage, reach the other end.
                 _variables.SetStream(_valueStream);
@@ -579,7 +579,7 @@ namespace MEdiaSpaceHome
                 _videoWrapper.Stop();
                 _videoWrapper.SetStream(null);
                 _client.Stop();
-                HandleIncomingSessionMessage(new SessionMessage((byte)0, 0, SessionAction.Left));
+                HandleIncomingSessionMessage(new SessionMessage(0, 0, SessionAction.Left));
             }
         }
 
@@ -838,7 +838,7 @@ namespace MEdiaSpaceHome
                     AddChatMessage("MEdia Space", "Experiencing network difficulties...");
                     // Reuses the normal disconnect path by building a Left message locally. The
                     // channel and id of 0 are placeholders for the constructor.
-                    HandleIncomingSessionMessage(new SessionMessage((byte)0, 0, SessionAction.Left));
+                    HandleIncomingSessionMessage(new SessionMessage(0, 0, SessionAction.Left));
 
                     break;
 
