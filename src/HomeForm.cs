@@ -826,10 +826,10 @@ namespace MEdiaSpaceHome
         /// </summary>
         /// <param name="summary">error summary reported by the gt client</param>
         private void _client_ErrorEvent(ErrorSummary summary)
-                {
-                    // Any error code not listed below is ignored.
-                    switch (summary.ErrorCode)
-                    {
+        {
+            // Any error code not listed below is ignored.
+            switch (summary.ErrorCode)
+            {
                 // both errors mean the session with the other end was lost
                 case (SummaryErrorCode.RemoteUnavailable):
                 case (SummaryErrorCode.UserException):
@@ -852,7 +852,7 @@ namespace MEdiaSpaceHome
                     // new video configuration.
                     break;
             }
-                }
+        }
 
         /// <summary>
         /// Method for handling events when a call is connected or disconnected.
