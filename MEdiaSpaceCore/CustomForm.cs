@@ -67,7 +67,8 @@ namespace MEdiaSpaceCore
 
         /// <summary>
         /// The thread that created the window. Mono's InvokeRequired is false on every thread
-        /// until the window's Load event ends, so the thread is compared instead.
+        /// until the window's Load event ends, and its Invoke then runs the work on the calling
+        /// thread, so the thread is compared instead and the work is queued with BeginInvoke.
         /// </summary>
         private readonly Thread _windowThread = Thread.CurrentThread;
 
@@ -87,7 +88,7 @@ namespace MEdiaSpaceCore
             }
             try
             {
-                Invoke(work);
+                EndInvoke(BeginInvoke(work));
             }
             catch (InvalidOperationException)
             {

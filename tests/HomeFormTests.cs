@@ -123,6 +123,25 @@ namespace MEdiaSpace.Tests
         }
 
         [Fact]
+        public void DisplayWorkDuringLoadRunsOnWindowThread()
+        {
+            // while Load runs, Mono's Invoke from another thread runs the work on that thread
+            TextBox probe = new TextBox();
+            Thread shownOn = null;
+            probe.TextChanged += delegate { shownOn = Thread.CurrentThread; };
+            _form = new HomeForm();
+            _form.Load += delegate
+            {
+                Thread other = new Thread(() => _form.DisplayTextInControl(probe, "shown"));
+                other.Start();
+                other.Join(500);
+            };
+            _form.Show();
+            WaitFor(() => shownOn != null);
+            Assert.Equal(Thread.CurrentThread, shownOn);
+        }
+
+        [Fact]
         public void ConnectDisconnectAndOfficeLeaving()
         {
             Connect();
