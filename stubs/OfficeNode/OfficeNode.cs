@@ -163,9 +163,9 @@ namespace OfficeNode
                     _video.SetStream(this);
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is InvalidOperationException)
             {
-                // the listener was stopped
+                // the listener was stopped, maybe before the first accept
             }
         }
 
